@@ -58,15 +58,16 @@ namespace Nhl2k8Setup {
         static void AssertImported(string message, string name, params byte[][] data) {
             string[] parts = message.Split(new[] { "\r\n\r\n" }, StringSplitOptions.None);
             Assert.Equal(data.Length + 1, parts.Length);
+            string game = Path.Combine(RosterImport.SavesRoot(), "B13EBABEBABEBABE", "54540809");
             for (int i = 0; i < data.Length; i++) {
                 string[] lines = parts[i + 1].Split(new[] { "\r\n" }, StringSplitOptions.None);
                 Assert.StartsWith(name + " (", lines[0]);
                 string file = Path.GetFileName(lines[1]);
                 Assert.Matches("^[0-9A-F]{8}-[0-9A-F]{8}\\.ROS$", file);
-                Assert.Equal(Path.Combine(RosterImport.SavesRoot(), "B13EBABEBABEBABE", "54540809", "00000001", file), lines[1]);
+                Assert.Equal(Path.Combine(game, "00000001", file), lines[1]);
                 Assert.Equal(data[i], File.ReadAllBytes(Path.Combine(lines[1], "SaveGame.dat")));
 
-                byte[] h = File.ReadAllBytes(Path.Combine(RosterImport.SavesRoot(), "B13EBABEBABEBABE", "54540809", "Headers", "00000001", file + ".header"));
+                byte[] h = File.ReadAllBytes(Path.Combine(game, "Headers", "00000001", file + ".header"));
                 Assert.Equal(328, h.Length);
                 Assert.Equal(1u, BE32(h, 0));
                 Assert.Equal(1u, BE32(h, 4));
