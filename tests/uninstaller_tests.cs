@@ -28,9 +28,10 @@ namespace Nhl2k8Setup {
             return dir;
         }
 
-        static void Uninstall(string dir, Action<string> lastMessage, params string[] buttons) {
+        // Runs /uninstall, answering with the buttons, and returns the last message.
+        static string Uninstall(string dir, params string[] buttons) {
             var shown = Dialogs.Answer(delegate { Assert.True(Uninstaller.Handle(new[] { "/uninstall", dir })); }, buttons);
-            lastMessage(shown[shown.Count - 1]);
+            return shown[shown.Count - 1];
         }
 
         [Fact]
@@ -58,7 +59,7 @@ namespace Nhl2k8Setup {
             using (var ln = System.Diagnostics.Process.Start("ln", "-s \"" + game + "\" \"" + Path.Combine(dir, "assets") + "\""))
                 ln.WaitForExit();
 
-            Uninstall(dir, msg => Assert.Contains("Your saves and settings were kept.", msg), "Yes", "No", "OK");
+            Assert.Contains("Your saves and settings were kept.", Uninstall(dir, "Yes", "No", "OK"));
             Assert.False(Directory.Exists(dir));
             Assert.Equal("game", File.ReadAllText(Path.Combine(game, "data", "game.bin")));
             Assert.Null(Uninstaller.FindInstalled());
@@ -70,11 +71,11 @@ namespace Nhl2k8Setup {
             string other = Path.Combine(root, "other");
             Directory.CreateDirectory(other);
             File.WriteAllText(Path.Combine(other, "setup.bat"), "");
-            Uninstall(other, msg => Assert.Contains("does not look like an NHL 2K8 Recompiled install folder", msg), "OK");
+            Assert.Contains("does not look like an NHL 2K8 Recompiled install folder", Uninstall(other, "OK"));
             Assert.True(File.Exists(Path.Combine(other, "setup.bat")));
 
             string dir = Install(root, "install");
-            Uninstall(dir, msg => Assert.Contains("Continue?", msg), "No");
+            Assert.Contains("Continue?", Uninstall(dir, "No"));
             Assert.True(File.Exists(Path.Combine(dir, "build", "nhl2k8.exe")));
             Assert.Equal(dir, Uninstaller.FindInstalled());
         }
@@ -86,10 +87,9 @@ namespace Nhl2k8Setup {
             File.WriteAllText(Path.Combine(dir, "assets", "own.bin"), "own");
             string second = Install(root, "second");
 
-            Uninstall(dir, delegate(string msg) {
-                Assert.Contains("The 'assets' folder was kept because it holds real files.", msg);
-                Assert.Contains("Your saves and settings were deleted.", msg);
-            }, "Yes", "Yes", "OK");
+            string done = Uninstall(dir, "Yes", "Yes", "OK");
+            Assert.Contains("The 'assets' folder was kept because it holds real files.", done);
+            Assert.Contains("Your saves and settings were deleted.", done);
             Assert.Equal(new[] { Path.Combine(dir, "assets") }, Directory.GetFileSystemEntries(dir));
             Assert.True(File.Exists(Path.Combine(dir, "assets", "own.bin")));
             Assert.False(Directory.Exists(saves));
