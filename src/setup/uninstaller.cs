@@ -54,15 +54,15 @@ namespace Nhl2k8Setup {
                 string self = Application.ExecutablePath;
                 if (!SamePath(self, keep)) File.Copy(self, keep, true);
 
-                string assets = Path.Combine(dir, "dist");
-                string icon = Path.Combine(assets, "nhl2k8.ico");
+                string dist = Path.Combine(dir, "dist");
+                string icon = Path.Combine(dist, "nhl2k8.ico");
 
                 using (RegistryKey k = Registry.CurrentUser.CreateSubKey(RegKey)) {
                     k.SetValue("DisplayName",     "NHL 2K8 Recompiled");
                     k.SetValue("DisplayVersion",  "0.1");
                     k.SetValue("Publisher",       "calreto");
                     k.SetValue("InstallLocation", dir);
-                    k.SetValue("DisplayIcon",     File.Exists(icon) ? icon : Path.Combine(assets, "nhl2k8.exe"));
+                    k.SetValue("DisplayIcon",     File.Exists(icon) ? icon : Path.Combine(dist, "nhl2k8.exe"));
                     k.SetValue("UninstallString", "\"" + keep + "\" /uninstall \"" + dir + "\"");
                     k.SetValue("NoModify", 1, RegistryValueKind.DWord);
                     k.SetValue("NoRepair", 1, RegistryValueKind.DWord);
