@@ -153,13 +153,13 @@ namespace Nhl2k8Setup {
 
                 RemoveRegistration(dir);
 
-                bool savesGone = false;
-                if (deleteSaves && !DeleteDir(userData)) savesGone = true;
+                bool savesLeft = false;
+                if (deleteSaves && !DeleteDir(userData)) savesLeft = true;
 
                 string done = "NHL 2K8 Recompiled was removed from " + dir + ".";
                 if (leftSomething) done += "\r\n\r\nSome files could not be deleted. Close anything that is using them and delete the folder by hand.";
                 if (hasRealFolder) done += "\r\n\r\nThe 'assets' folder was kept because it holds real files.";
-                if (deleteSaves) done += savesGone ? "\r\n\r\nSome of your saves could not be deleted." : "\r\n\r\nYour saves and settings were deleted.";
+                if (deleteSaves) done += savesLeft ? "\r\n\r\nSome of your saves could not be deleted." : "\r\n\r\nYour saves and settings were deleted.";
                 else if (Directory.Exists(userData)) done += "\r\n\r\nYour saves and settings were kept.";
                 done += "\r\n\r\nYour game folder, Git and Visual Studio were not touched.";
 
