@@ -193,9 +193,9 @@ namespace Nhl2k8Setup {
         // Writes the roster and its header under a new random name and returns
         // the roster's folder.
         public static string Install(RosterFile r, string displayName) {
-            string fake = Path.Combine(ProfileDir(), "54540809");
-            string rosterDir = Path.Combine(fake, "00000001");
-            string headerDir = Path.Combine(fake, "Headers", "00000001");
+            string titleDir = Path.Combine(ProfileDir(), "54540809");
+            string rosterDir = Path.Combine(titleDir, "00000001");
+            string headerDir = Path.Combine(titleDir, "Headers", "00000001");
 
             var rnd = new Random();
             string name;
