@@ -114,10 +114,10 @@ namespace Nhl2k8Setup {
         static byte[] ExtractSaveGame(byte[] b, string source) {
             uint dataStart = BE32(b, 0x340);                   // header size
             long baseOffset = ((long)dataStart + 0xFFF) & ~0xFFFL;
-            int etb = 0x379;                                   // volume descriptor
-            int perHashTable = (b[etb + 2] & 1) != 0 ? 1 : 2;
-            int fileCount = b[etb + 3] | (b[etb + 4] << 8);
-            int tableBlock = b[etb + 5] | (b[etb + 6] << 8) | (b[etb + 7] << 16);
+            int volume = 0x379;                                // volume descriptor
+            int perHashTable = (b[volume + 2] & 1) != 0 ? 1 : 2;
+            int fileCount = b[volume + 3] | (b[volume + 4] << 8);
+            int tableBlock = b[volume + 5] | (b[volume + 6] << 8) | (b[volume + 7] << 16);
 
             for (int t = 0; t < fileCount; t++) {
                 long off = BlockOffset(tableBlock + t, baseOffset, perHashTable);
