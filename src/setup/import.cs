@@ -116,10 +116,10 @@ namespace Nhl2k8Setup {
             long baseOffset = ((long)dataStart + 0xFFF) & ~0xFFFL;
             int volume = 0x379;                                // volume descriptor
             int perHashTable = (b[volume + 2] & 1) != 0 ? 1 : 2;
-            int fileCount = b[volume + 3] | (b[volume + 4] << 8);
+            int tableBlockCount = b[volume + 3] | (b[volume + 4] << 8);
             int tableBlock = b[volume + 5] | (b[volume + 6] << 8) | (b[volume + 7] << 16);
 
-            for (int t = 0; t < fileCount; t++) {
+            for (int t = 0; t < tableBlockCount; t++) {
                 long off = BlockOffset(tableBlock + t, baseOffset, perHashTable);
                 for (int e = 0; e < 64; e++) {
                     long entry = off + e * 0x40;
