@@ -200,8 +200,7 @@ namespace Nhl2k8Setup {
             var rnd = new Random();
             string name;
             do {
-                uint block = (uint)rnd.Next();
-                name = block.ToString("X8") + "-" + ((uint)rnd.Next()).ToString("X8") + ".ROS";
+                name = rnd.Next().ToString("X8") + "-" + rnd.Next().ToString("X8") + ".ROS";
             } while (Directory.Exists(Path.Combine(rosterDir, name)) ||
                      File.Exists(Path.Combine(headerDir, name + ".header")));
 
