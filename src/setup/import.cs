@@ -153,13 +153,13 @@ namespace Nhl2k8Setup {
         // STFS block -> file offset, skipping the hash blocks that come before it
         // at each level of the hash tree.
         static long BlockOffset(int block, long baseOffset, int perHashTable) {
-            long hashOffset = block;
+            long diskBlock = block;
             int[] levels = new int[] { 0xAA, 0x70E4, 0x4AF768 };
             foreach (int div in levels) {
-                hashOffset += ((long)block + div) / div * perHashTable;
+                diskBlock += ((long)block + div) / div * perHashTable;
                 if (block < div) break;
             }
-            return baseOffset + (hashOffset * 4096);
+            return baseOffset + (diskBlock * 4096);
         }
 
         // Letters, digits, space and -'. only ('_' becomes a space), at most 24 characters.
